@@ -1,0 +1,8 @@
+namespace DRALAVAN.Lib.Captcha.Model
+{
+    public enum CaptchaTypes
+    {
+        GeneralImg,
+        ImgMask
+    }
+}
