@@ -237,9 +237,7 @@ namespace DRALAVAN.Lib.Captcha.Util
                 var startV = stepH * v;
                 for (var h = 0; h < countH; h++)
                 {
-                    // Length - 1 as the exclusive bound means the last character of the string is
-                    // never chosen.
-                    var tmp = randomMessyCharacters[rand.Next(randomMessyCharacters.Length - 1)].ToString();
+                    var tmp = randomMessyCharacters[rand.Next(randomMessyCharacters.Length)].ToString();
 
 
                     var startH = vindex + stepH * h;
@@ -408,10 +406,8 @@ namespace DRALAVAN.Lib.Captcha.Util
         /// <returns></returns>
         public static string GenerateCaptchaCode(string candicateCharacters = DEFAULT_CANDICATE_CHARACTERS, int length = 4, bool uniqueChars = false)
         {
-            // Together with NextIndex's exclusive bound, the last candidate character is never
-            // picked. If uniqueChars is set and length is at least Length - 1, the retry loop
-            // never ends.
-            var max = candicateCharacters.Length - 1;
+            // If uniqueChars is set and length is above Length, the retry loop never ends.
+            var max = candicateCharacters.Length;
             StringBuilder sb = new StringBuilder();
             for (int x = 0; x < length; x++)
             {

@@ -10,8 +10,7 @@ namespace DRALAVAN.Lib.Captcha.Util
             StringBuilder sb = new StringBuilder();
             for (var i = 0; i < length; i++)
             {
-                // The upper bound is exclusive, so the digits range from 0 to 8.
-                sb.Append(RandomNumberGenerator.GetInt32(0, 9));
+                sb.Append(RandomNumberGenerator.GetInt32(0, 10));
             }
             return sb.ToString();
         }

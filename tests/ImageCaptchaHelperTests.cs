@@ -60,6 +60,8 @@ namespace DRALAVAN.Lib.Captcha.Tests
 
             var unique = ImageCaptchaHelper.GenerateCaptchaCode("ABCDEFGH", 7, true);
             Assert.Equal(7, unique.Distinct().Count());
+
+            Assert.Contains('B', ImageCaptchaHelper.GenerateCaptchaCode("AB", 40));
         }
     }
 }

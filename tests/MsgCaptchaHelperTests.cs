@@ -8,9 +8,10 @@ namespace DRALAVAN.Lib.Captcha.Tests
         [Fact]
         public void RandomNumberHasLengthDigits()
         {
-            var code = MsgCaptchaHelper.CreateRandomNumber(6);
-            Assert.Equal(6, code.Length);
+            var code = MsgCaptchaHelper.CreateRandomNumber(200);
+            Assert.Equal(200, code.Length);
             Assert.All(code, c => Assert.True(char.IsDigit(c)));
+            Assert.Contains('9', code);
         }
     }
 }
