@@ -90,10 +90,10 @@ namespace DRALAVAN.Lib.Captcha.Util
         private static void GenerteCaptchaTextSerif(int alpha, ref GenerateCaptchaImg_Surround s, ref GenerateCaptchaImg_InIt initBase, ref GenerateCaptchaImg_Cloned cloned)
         {
 
-            var brush = new SolidBrush(Color.Black);
+            using var brush = new SolidBrush(Color.Black);
             var fontSize = GetFontSize(s.width, s.captchaCode.Length);
 
-            var font = new Font(FontFamily.GenericSerif, fontSize, FontStyle.Bold, GraphicsUnit.Pixel);
+            using var font = new Font(FontFamily.GenericSerif, fontSize, FontStyle.Bold, GraphicsUnit.Pixel);
 
             for (var i = 0; i < s.captchaCode.Length; i++)//依次向图片上写入字符
             {
@@ -136,12 +136,12 @@ namespace DRALAVAN.Lib.Captcha.Util
             List<CharacterMask> masks = new List<CharacterMask>();
             var realMaskCount = s.captchaCode.Length;
             var maxMaskCount = mask.Length;
-            var brush = new SolidBrush(Color.Black);
+            using var brush = new SolidBrush(Color.Black);
             // Slots are sized by characterMaskLength, not by code length, so every shuffled
             // character fits across the width.
             var fontSize = GetFontSize(s.width, s.characterMaskLength);
 
-            var font = new Font(FontFamily.GenericSerif, fontSize, FontStyle.Bold, GraphicsUnit.Pixel);
+            using var font = new Font(FontFamily.GenericSerif, fontSize, FontStyle.Bold, GraphicsUnit.Pixel);
 
             var maskCharacters = mask.ToCharArray();
             var shuffleRnd = new Random();
@@ -215,7 +215,7 @@ namespace DRALAVAN.Lib.Captcha.Util
             var randomMessyCharacters = "赵钱孙李周吴郑王冯陈褚卫蒋沈韩杨";
 
 
-            var brush = new SolidBrush(Color.DarkGray);
+            using var brush = new SolidBrush(Color.DarkGray);
             var fontSize = (20);
 
 
@@ -226,7 +226,7 @@ namespace DRALAVAN.Lib.Captcha.Util
 
             var countV = Convert.ToInt32(s.height / stepH);
 
-            var font = new Font(FontFamily.GenericMonospace, fontSize, FontStyle.Bold, GraphicsUnit.Pixel);
+            using var font = new Font(FontFamily.GenericMonospace, fontSize, FontStyle.Bold, GraphicsUnit.Pixel);
 
             brush.Color = fontColor;
 
@@ -262,9 +262,9 @@ namespace DRALAVAN.Lib.Captcha.Util
             var maskStr = "请依次点击:" + string.Join(",", sorted);
 
             var fontSize = 14;
-            var font = new Font("SimHei", fontSize, FontStyle.Bold, GraphicsUnit.Pixel);
+            using var font = new Font("SimHei", fontSize, FontStyle.Bold, GraphicsUnit.Pixel);
 
-            var brush = new SolidBrush(Color.Black);
+            using var brush = new SolidBrush(Color.Black);
             initBase.graph.DrawString(maskStr, font, brush, 6, s.height + 2);
         }
 
@@ -273,8 +273,8 @@ namespace DRALAVAN.Lib.Captcha.Util
         //绘制干扰线
         private static void DrawDisorderLine(ref GenerateCaptchaImg_Surround s, ref GenerateCaptchaImg_InIt initBase, ref GenerateCaptchaImg_Cloned cloned, int count = 2)
         {
-            var brl = new SolidBrush(Color.Black);
-            var pen = new Pen(brl, 2);
+            using var brl = new SolidBrush(Color.Black);
+            using var pen = new Pen(brl, 2);
 
             for (var i = 0; i < count; i++)
             {
