@@ -23,7 +23,7 @@ namespace DRALAVAN.Lib.Captcha.Util
         private const string DEFAULT_CANDICATE_CHARACTERS = "2346789ABCDEFGHJKLMNPRTUVWXYZ";
         private const string DEFAULT_CHINESE_MASK = "天地玄黄宇宙洪荒日月盈昃辰宿列张寒来暑往秋收冬藏闰余成岁律吕调阳云腾致雨露结为霜金生丽水玉出昆冈剑号巨阙珠称夜光果珍李柰菜重芥姜海咸河淡鳞潜羽翔龙师火帝鸟官人皇始制文字乃服衣裳推位让国有虞陶唐吊民伐罪周发殷汤坐朝问道垂拱平章爱育黎首臣伏戎羌遐迩体率宾归王";
 
-        private struct GenerateCaptchaImg_Surround
+        private struct CaptchaSettings
         {
             public int width;
             public string captchaCode;
@@ -31,13 +31,13 @@ namespace DRALAVAN.Lib.Captcha.Util
             public int characterMaskLength;
         }
 
-        private struct GenerateCaptchaImg_InIt
+        private struct CaptchaCanvas
         {
             public Bitmap baseMap;
             public Graphics graph;
         }
 
-        private struct GenerateCaptchaImg_Cloned
+        private struct DrawingState
         {
             public Random rand;
             public Color lightColor;
@@ -61,23 +61,23 @@ namespace DRALAVAN.Lib.Captcha.Util
         /// Channel caps of 160, 100 and 160 keep the colour dark enough to stand out against the
         /// light background from GetRandomLightColor.
         /// </summary>
-        private static Color GetRandomColor(int alpha, ref GenerateCaptchaImg_Cloned cloned) //255完全不透明 150半透明 0透明
+        private static Color GetRandomColor(int alpha, ref DrawingState state) //255完全不透明 150半透明 0透明
         {
             var c1 = 160;//g1-g3是为了让背景色彩伤浅
             var c2 = 100;
             var c3 = 160;
-            return Color.FromArgb(alpha, cloned.rand.Next(c1), cloned.rand.Next(c2), cloned.rand.Next(c3));
+            return Color.FromArgb(alpha, state.rand.Next(c1), state.rand.Next(c2), state.rand.Next(c3));
         }
 
-        private static Color GetRandomLightColor(ref GenerateCaptchaImg_Cloned cloned)
+        private static Color GetRandomLightColor(ref DrawingState state)
         {
             var threahold = 180;
             var bottom = 255;
             // Next(255) % 75 + 180 keeps each channel in 180..254, so the background is always
             // light.
-            var r = cloned.rand.Next(bottom) % (bottom - threahold) + threahold;
-            var g = cloned.rand.Next(bottom) % (bottom - threahold) + threahold;
-            var b = cloned.rand.Next(bottom) % (bottom - threahold) + threahold;
+            var r = state.rand.Next(bottom) % (bottom - threahold) + threahold;
+            var g = state.rand.Next(bottom) % (bottom - threahold) + threahold;
+            var b = state.rand.Next(bottom) % (bottom - threahold) + threahold;
             return Color.FromArgb(r, g, b);
         }
 
@@ -87,34 +87,34 @@ namespace DRALAVAN.Lib.Captcha.Util
 
         #region 生成验证码
 
-        private static void GenerteCaptchaTextSerif(int alpha, ref GenerateCaptchaImg_Surround s, ref GenerateCaptchaImg_InIt initBase, ref GenerateCaptchaImg_Cloned cloned)
+        private static void GenerteCaptchaTextSerif(int alpha, ref CaptchaSettings settings, ref CaptchaCanvas canvas, ref DrawingState state)
         {
 
             using var brush = new SolidBrush(Color.Black);
-            var fontSize = GetFontSize(s.width, s.captchaCode.Length);
+            var fontSize = GetFontSize(settings.width, settings.captchaCode.Length);
 
             using var font = new Font(FontFamily.GenericSerif, fontSize, FontStyle.Bold, GraphicsUnit.Pixel);
 
-            for (var i = 0; i < s.captchaCode.Length; i++)//依次向图片上写入字符
+            for (var i = 0; i < settings.captchaCode.Length; i++)//依次向图片上写入字符
             {
 
-                brush.Color = GetRandomColor(alpha, ref cloned);
+                brush.Color = GetRandomColor(alpha, ref state);
                 // Jitter range shrinks as the code gets longer: a font size of 30 with 4
                 // characters lets x move by about ±7 pixels.
-                var fonttest = fontSize / s.captchaCode.Length;
+                var fonttest = fontSize / settings.captchaCode.Length;
 
-                float x = i * fontSize + cloned.rand.Next(-fonttest, fonttest) / 2;
+                float x = i * fontSize + state.rand.Next(-fonttest, fonttest) / 2;
                 // Characters are placed vertically only within height minus two font sizes. When
                 // that is negative it is clamped to 0, and Next(0, 0) then returns 0, which pins
                 // the characters to the top.
-                var heigt = s.height - fontSize * 2;
+                var heigt = settings.height - fontSize * 2;
                 if (heigt < 0)
                 {
                     heigt = 0; ///是图片位置在中间
                 }
-                float y = cloned.rand.Next(0, heigt);
+                float y = state.rand.Next(0, heigt);
 
-                initBase.graph.DrawString(s.captchaCode[i].ToString(), font, brush, x, y);
+                canvas.graph.DrawString(settings.captchaCode[i].ToString(), font, brush, x, y);
 
             }
         }
@@ -124,22 +124,22 @@ namespace DRALAVAN.Lib.Captcha.Util
         /// characters of mask are recorded as targets. The one at index n is paired with
         /// captchaCode[n], so captchaCode must be no longer than mask or indexing fails.
         /// </summary>
-        private static List<CharacterMask> GenerteChineseCaptchaText(ILogger logger, int alpha, ref GenerateCaptchaImg_Surround s, ref GenerateCaptchaImg_InIt initBase, ref GenerateCaptchaImg_Cloned cloned)
+        private static List<CharacterMask> GenerteChineseCaptchaText(ILogger logger, int alpha, ref CaptchaSettings settings, ref CaptchaCanvas canvas, ref DrawingState state)
         {
 
 
             // uniqueChars keeps the characters distinct, so IndexOf below finds one position per
             // character.
-            var mask = GenerateCaptchaCode(DEFAULT_CHINESE_MASK, s.characterMaskLength, true);
+            var mask = GenerateCaptchaCode(DEFAULT_CHINESE_MASK, settings.characterMaskLength, true);
             logger.LogInformation("ori mask:" + mask);
 
             List<CharacterMask> masks = new List<CharacterMask>();
-            var realMaskCount = s.captchaCode.Length;
+            var realMaskCount = settings.captchaCode.Length;
             var maxMaskCount = mask.Length;
             using var brush = new SolidBrush(Color.Black);
             // Slots are sized by characterMaskLength, not by code length, so every shuffled
             // character fits across the width.
-            var fontSize = GetFontSize(s.width, s.characterMaskLength);
+            var fontSize = GetFontSize(settings.width, settings.characterMaskLength);
 
             using var font = new Font(FontFamily.GenericSerif, fontSize, FontStyle.Bold, GraphicsUnit.Pixel);
 
@@ -153,17 +153,17 @@ namespace DRALAVAN.Lib.Captcha.Util
             for (var i = 0; i < maxMaskCount; i++)//依次向图片上写入字符
             {
 
-                var fontColor = GetRandomColor(alpha, ref cloned);
+                var fontColor = GetRandomColor(alpha, ref state);
                 brush.Color = fontColor;
-                var fonttest = fontSize / s.captchaCode.Length;
+                var fonttest = fontSize / settings.captchaCode.Length;
 
-                float x = i * fontSize + cloned.rand.Next(-fonttest, fonttest) / 2;
-                var heigt = s.height - fontSize * 2;
+                float x = i * fontSize + state.rand.Next(-fonttest, fonttest) / 2;
+                var heigt = settings.height - fontSize * 2;
                 if (heigt < 0)
                 {
                     heigt = 0; ///是图片位置在中间
                 }
-                float y = cloned.rand.Next(0, heigt);
+                float y = state.rand.Next(0, heigt);
                 var currentChar = shuffledMask[i];
 
                 var n = mask.IndexOf(currentChar);
@@ -171,7 +171,7 @@ namespace DRALAVAN.Lib.Captcha.Util
                 // part of mask as answers.
                 if (masks.Count < realMaskCount && n >= 0 && n < realMaskCount)
                 {
-                    var ch = s.captchaCode[n];
+                    var ch = settings.captchaCode[n];
 
                     var cm = new CharacterMask()
                     {
@@ -185,7 +185,7 @@ namespace DRALAVAN.Lib.Captcha.Util
                     masks.Add(cm);
                 }
 
-                initBase.graph.DrawString(currentChar.ToString(), font, brush, x, y);
+                canvas.graph.DrawString(currentChar.ToString(), font, brush, x, y);
             }
 
             return masks;
@@ -199,15 +199,15 @@ namespace DRALAVAN.Lib.Captcha.Util
         /// Tiles a translucent watermark of characters over the whole image in 25-pixel steps. It
         /// runs after the wave effect, so it stays undistorted.
         /// </summary>
-        private static void DrawMessyLines(Color bgColor, ref GenerateCaptchaImg_Surround s, ref GenerateCaptchaImg_InIt initBase, ref GenerateCaptchaImg_Cloned cloned)
+        private static void DrawMessyLines(Color bgColor, ref CaptchaSettings settings, ref CaptchaCanvas canvas, ref DrawingState state)
         {
             Random rand = new Random();
 
             // Subtracting 60 from a 180..254 channel gives 120..194, which stays a valid byte, so
             // FromArgb does not throw.
-            var r = cloned.lightColor.R - 60;
-            var g = cloned.lightColor.G - 60;
-            var b = cloned.lightColor.B - 60;
+            var r = state.lightColor.R - 60;
+            var g = state.lightColor.G - 60;
+            var b = state.lightColor.B - 60;
 
 
             var fontColor = Color.FromArgb(128, r, g, b);
@@ -222,9 +222,9 @@ namespace DRALAVAN.Lib.Captcha.Util
 
             var stepH = fontSize + 5;
 
-            var countH = Convert.ToInt32(s.width / stepH);
+            var countH = Convert.ToInt32(settings.width / stepH);
 
-            var countV = Convert.ToInt32(s.height / stepH);
+            var countV = Convert.ToInt32(settings.height / stepH);
 
             using var font = new Font(FontFamily.GenericMonospace, fontSize, FontStyle.Bold, GraphicsUnit.Pixel);
 
@@ -242,7 +242,7 @@ namespace DRALAVAN.Lib.Captcha.Util
 
                     var startH = vindex + stepH * h;
 
-                    initBase.graph.DrawString(tmp, font, brush, startH, startV);
+                    canvas.graph.DrawString(tmp, font, brush, startH, startV);
                 }
             }
 
@@ -255,7 +255,7 @@ namespace DRALAVAN.Lib.Captcha.Util
         /// Writes the prompt into the extra 30-pixel strip below the captcha area, listing the
         /// display characters in answer order.
         /// </summary>
-        private static void DrawMask(List<CharacterMask> masks, ref GenerateCaptchaImg_Surround s, ref GenerateCaptchaImg_InIt initBase)
+        private static void DrawMask(List<CharacterMask> masks, ref CaptchaSettings settings, ref CaptchaCanvas canvas)
         {
 
             var sorted = masks.OrderBy(ac => ac.Index).Select(ad => ad.DisplayCharacter);
@@ -265,23 +265,23 @@ namespace DRALAVAN.Lib.Captcha.Util
             using var font = new Font("SimHei", fontSize, FontStyle.Bold, GraphicsUnit.Pixel);
 
             using var brush = new SolidBrush(Color.Black);
-            initBase.graph.DrawString(maskStr, font, brush, 6, s.height + 2);
+            canvas.graph.DrawString(maskStr, font, brush, 6, settings.height + 2);
         }
 
         #region 干扰线
 
         //绘制干扰线
-        private static void DrawDisorderLine(ref GenerateCaptchaImg_Surround s, ref GenerateCaptchaImg_InIt initBase, ref GenerateCaptchaImg_Cloned cloned, int count = 2)
+        private static void DrawDisorderLine(ref CaptchaSettings settings, ref CaptchaCanvas canvas, ref DrawingState state, int count = 2)
         {
             using var brl = new SolidBrush(Color.Black);
             using var pen = new Pen(brl, 2);
 
             for (var i = 0; i < count; i++)
             {
-                pen.Color = GetRandomColor(255, ref cloned);
-                var beginP = new Point(cloned.rand.Next(0, s.width), cloned.rand.Next(0, s.height));
-                var endP = new Point(cloned.rand.Next(0, s.width), cloned.rand.Next(0, s.height));
-                initBase.graph.DrawLine(pen, beginP, endP);
+                pen.Color = GetRandomColor(255, ref state);
+                var beginP = new Point(state.rand.Next(0, settings.width), state.rand.Next(0, settings.height));
+                var endP = new Point(state.rand.Next(0, settings.width), state.rand.Next(0, settings.height));
+                canvas.graph.DrawLine(pen, beginP, endP);
             }
         }
 
@@ -294,14 +294,14 @@ namespace DRALAVAN.Lib.Captcha.Util
         /// Distorts the image with crossed sine and cosine waves of amplitude 6 and period 128
         /// pixels. For example, at y = 32 the x shift is about 6·sin(π/2) = 6.
         /// </summary>
-        unsafe private static void GenerateEffectBitmap(ref GenerateCaptchaImg_InIt initBase)
+        unsafe private static void GenerateEffectBitmap(ref CaptchaCanvas canvas)
         {
             //扭曲系数，影响最终的扭曲程度。可根据你喜好调整，值越大，扭曲效果越明显。
             short A = 6;
 
             //设定画图缓冲区域大小
-            int W = initBase.baseMap.Width;
-            int H = initBase.baseMap.Height;
+            int W = canvas.baseMap.Width;
+            int H = canvas.baseMap.Height;
 
             var positionMap = new Point[W, H];
 
@@ -342,10 +342,10 @@ namespace DRALAVAN.Lib.Captcha.Util
             }
             // Reads come from an unmodified copy so that pixels written earlier are not sampled
             // again.
-            var clonedBp = (Bitmap)initBase.baseMap.Clone();
+            var clonedBp = (Bitmap)canvas.baseMap.Clone();
 
 
-            var locked = initBase.baseMap.LockBits(new Rectangle(0, 0, initBase.baseMap.Width, initBase.baseMap.Height),
+            var locked = canvas.baseMap.LockBits(new Rectangle(0, 0, canvas.baseMap.Width, canvas.baseMap.Height),
                 ImageLockMode.ReadWrite,
                 PixelFormat.Format24bppRgb);
 
@@ -362,7 +362,7 @@ namespace DRALAVAN.Lib.Captcha.Util
             var p24BppSource = (byte*)(void*)ptrClone;
             // Skips the padding at the end of each row, because stride is rounded up beyond width
             // × 3 bytes.
-            int nOffset = locked.Stride - initBase.baseMap.Width * 3;
+            int nOffset = locked.Stride - canvas.baseMap.Width * 3;
 
             for (int y = 0; y < H; ++y)
             {
@@ -384,7 +384,7 @@ namespace DRALAVAN.Lib.Captcha.Util
             }
 
 
-            initBase.baseMap.UnlockBits(locked);
+            canvas.baseMap.UnlockBits(locked);
             clonedBp.UnlockBits(clonedLocked);
 
             clonedBp.Dispose();
@@ -446,7 +446,7 @@ namespace DRALAVAN.Lib.Captcha.Util
         {
             //头部初始化
             //底图背景
-            GenerateCaptchaImg_Surround s = new GenerateCaptchaImg_Surround()
+            CaptchaSettings settings = new CaptchaSettings()
             {
                 width = width,
                 captchaCode = captchaCode,
@@ -454,49 +454,49 @@ namespace DRALAVAN.Lib.Captcha.Util
                 characterMaskLength = characterMaskLength
             };
             // The extra 30 pixels hold the click prompt drawn by DrawMask.
-            var imgHeight = useCharacterMask ? s.height + 30 : s.height;
+            var imgHeight = useCharacterMask ? settings.height + 30 : settings.height;
             List<CharacterMask> masks = new List<CharacterMask>();
-            GenerateCaptchaImg_InIt initBase = new GenerateCaptchaImg_InIt()
+            CaptchaCanvas canvas = new CaptchaCanvas()
             {
-                baseMap = new Bitmap(s.width, imgHeight)
+                baseMap = new Bitmap(settings.width, imgHeight)
             };
             //初始化验证码
             //画图片的背景
-            using (initBase.baseMap)
-            using (initBase.graph = Graphics.FromImage(initBase.baseMap))
+            using (canvas.baseMap)
+            using (canvas.graph = Graphics.FromImage(canvas.baseMap))
             {
-                GenerateCaptchaImg_Cloned cloned = new GenerateCaptchaImg_Cloned();
-                cloned.rand = new Random();
-                cloned.lightColor = GetRandomLightColor(ref cloned);
-                initBase.graph.Clear(cloned.lightColor);
+                DrawingState state = new DrawingState();
+                state.rand = new Random();
+                state.lightColor = GetRandomLightColor(ref state);
+                canvas.graph.Clear(state.lightColor);
                 // Mask mode draws glyphs at alpha 200, while the plain mode draws them fully
                 // opaque.
                 if (useCharacterMask)
                 {
-                    masks = GenerteChineseCaptchaText(logger, 200, ref s, ref initBase, ref cloned);
+                    masks = GenerteChineseCaptchaText(logger, 200, ref settings, ref canvas, ref state);
                 }
                 else
                 {
-                    GenerteCaptchaTextSerif(255, ref s, ref initBase, ref cloned);
+                    GenerteCaptchaTextSerif(255, ref settings, ref canvas, ref state);
                 }
-                DrawDisorderLine(ref s, ref initBase, ref cloned, disorderLineCount);
+                DrawDisorderLine(ref settings, ref canvas, ref state, disorderLineCount);
                 // The order matters here: text and lines are warped, and the watermark and prompt
                 // drawn afterwards stay readable.
-                GenerateEffectBitmap(ref initBase);
+                GenerateEffectBitmap(ref canvas);
                 if (useCharacterMask)
                 {
                     //干扰水印
-                    DrawMessyLines(cloned.lightColor, ref s, ref initBase, ref cloned);
-                    DrawMask(masks, ref s, ref initBase);
+                    DrawMessyLines(state.lightColor, ref settings, ref canvas, ref state);
+                    DrawMask(masks, ref settings, ref canvas);
                 }
 
                 // The image is encoded while the bitmap is still alive, because the using blocks
                 // dispose it on return.
                 MemoryStream ms = new MemoryStream();//保存为PNG的时候必须用，不然会后面一片红;
-                initBase.baseMap.Save(ms, ImageFormat.Png);
+                canvas.baseMap.Save(ms, ImageFormat.Png);
 
                 var result = new CaptchaResult();
-                result.CaptchaCode = s.captchaCode;
+                result.CaptchaCode = settings.captchaCode;
                 result.CaptchaKeySurfix = surfix;
                 result.CaptchaByteData = ms.ToArray();
                 result.Timestamp = DateTime.UtcNow;
