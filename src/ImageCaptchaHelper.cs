@@ -72,12 +72,12 @@ namespace DRALAVAN.Lib.Captcha.Util
         private static Color GetRandomLightColor(ref DrawingState state)
         {
             var threahold = 180;
-            var bottom = 255;
+            var top = 255;
             // Next(255) % 75 + 180 keeps each channel in 180..254, so the background is always
             // light.
-            var r = state.rand.Next(bottom) % (bottom - threahold) + threahold;
-            var g = state.rand.Next(bottom) % (bottom - threahold) + threahold;
-            var b = state.rand.Next(bottom) % (bottom - threahold) + threahold;
+            var r = state.rand.Next(top) % (top - threahold) + threahold;
+            var g = state.rand.Next(top) % (top - threahold) + threahold;
+            var b = state.rand.Next(top) % (top - threahold) + threahold;
             return Color.FromArgb(r, g, b);
         }
 
@@ -101,9 +101,9 @@ namespace DRALAVAN.Lib.Captcha.Util
                 brush.Color = GetRandomColor(alpha, ref state);
                 // Jitter range shrinks as the code gets longer: a font size of 30 with 4
                 // characters lets x move by about ±7 pixels.
-                var fonttest = fontSize / settings.captchaCode.Length;
+                var jitter = fontSize / settings.captchaCode.Length;
 
-                float x = i * fontSize + state.rand.Next(-fonttest, fonttest) / 2;
+                float x = i * fontSize + state.rand.Next(-jitter, jitter) / 2;
                 // Characters are placed vertically only within height minus two font sizes. When
                 // that is negative it is clamped to 0, and Next(0, 0) then returns 0, which pins
                 // the characters to the top.
@@ -145,7 +145,7 @@ namespace DRALAVAN.Lib.Captcha.Util
 
             var maskCharacters = mask.ToCharArray();
             var shuffleRnd = new Random();
-            var shuffledMask = new String(mask.ToCharArray().OrderBy(y => shuffleRnd.Next()).ToArray());
+            var shuffledMask = new String(mask.ToCharArray().OrderBy(c => shuffleRnd.Next()).ToArray());
 
 
 
@@ -155,9 +155,9 @@ namespace DRALAVAN.Lib.Captcha.Util
 
                 var fontColor = GetRandomColor(alpha, ref state);
                 brush.Color = fontColor;
-                var fonttest = fontSize / settings.captchaCode.Length;
+                var jitter = fontSize / settings.captchaCode.Length;
 
-                float x = i * fontSize + state.rand.Next(-fonttest, fonttest) / 2;
+                float x = i * fontSize + state.rand.Next(-jitter, jitter) / 2;
                 var heigt = settings.height - fontSize * 2;
                 if (heigt < 0)
                 {
@@ -199,7 +199,7 @@ namespace DRALAVAN.Lib.Captcha.Util
         /// Tiles a translucent watermark of characters over the whole image in 25-pixel steps. It
         /// runs after the wave effect, so it stays undistorted.
         /// </summary>
-        private static void DrawMessyLines(Color bgColor, ref CaptchaSettings settings, ref CaptchaCanvas canvas, ref DrawingState state)
+        private static void DrawWatermark(Color bgColor, ref CaptchaSettings settings, ref CaptchaCanvas canvas, ref DrawingState state)
         {
             Random rand = new Random();
 
@@ -237,12 +237,12 @@ namespace DRALAVAN.Lib.Captcha.Util
                 var startV = stepH * v;
                 for (var h = 0; h < countH; h++)
                 {
-                    var tmp = randomMessyCharacters[rand.Next(randomMessyCharacters.Length)].ToString();
+                    var character = randomMessyCharacters[rand.Next(randomMessyCharacters.Length)].ToString();
 
 
                     var startH = vindex + stepH * h;
 
-                    canvas.graph.DrawString(tmp, font, brush, startH, startV);
+                    canvas.graph.DrawString(character, font, brush, startH, startV);
                 }
             }
 
@@ -258,7 +258,7 @@ namespace DRALAVAN.Lib.Captcha.Util
         private static void DrawMask(List<CharacterMask> masks, ref CaptchaSettings settings, ref CaptchaCanvas canvas)
         {
 
-            var sorted = masks.OrderBy(ac => ac.Index).Select(ad => ad.DisplayCharacter);
+            var sorted = masks.OrderBy(m => m.Index).Select(m => m.DisplayCharacter);
             var maskStr = "请依次点击:" + string.Join(",", sorted);
 
             var fontSize = 14;
@@ -273,8 +273,8 @@ namespace DRALAVAN.Lib.Captcha.Util
         //绘制干扰线
         private static void DrawDisorderLine(ref CaptchaSettings settings, ref CaptchaCanvas canvas, ref DrawingState state, int count = 2)
         {
-            using var brl = new SolidBrush(Color.Black);
-            using var pen = new Pen(brl, 2);
+            using var brush = new SolidBrush(Color.Black);
+            using var pen = new Pen(brush, 2);
 
             for (var i = 0; i < count; i++)
             {
@@ -486,7 +486,7 @@ namespace DRALAVAN.Lib.Captcha.Util
                 if (useCharacterMask)
                 {
                     //干扰水印
-                    DrawMessyLines(state.lightColor, ref settings, ref canvas, ref state);
+                    DrawWatermark(state.lightColor, ref settings, ref canvas, ref state);
                     DrawMask(masks, ref settings, ref canvas);
                 }
 
