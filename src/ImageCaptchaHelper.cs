@@ -50,8 +50,7 @@ namespace DRALAVAN.Lib.Captcha.Util
         /// </summary>
         internal static int GetFontSize(int imageWidth, int captchCodeCount)
         {
-            var averageSize = Convert.ToInt32(imageWidth / captchCodeCount);
-            return averageSize;
+            return imageWidth / captchCodeCount;
         }
 
 
@@ -63,10 +62,7 @@ namespace DRALAVAN.Lib.Captcha.Util
         /// </summary>
         private static Color GetRandomColor(int alpha, ref DrawingState state) //255完全不透明 150半透明 0透明
         {
-            var c1 = 160;//g1-g3是为了让背景色彩伤浅
-            var c2 = 100;
-            var c3 = 160;
-            return Color.FromArgb(alpha, state.rand.Next(c1), state.rand.Next(c2), state.rand.Next(c3));
+            return Color.FromArgb(alpha, state.rand.Next(160), state.rand.Next(100), state.rand.Next(160));
         }
 
         private static Color GetRandomLightColor(ref DrawingState state)
@@ -143,7 +139,6 @@ namespace DRALAVAN.Lib.Captcha.Util
 
             using var font = new Font(FontFamily.GenericSerif, fontSize, FontStyle.Bold, GraphicsUnit.Pixel);
 
-            var maskCharacters = mask.ToCharArray();
             var shuffleRnd = new Random();
             var shuffledMask = new String(mask.ToCharArray().OrderBy(c => shuffleRnd.Next()).ToArray());
 
@@ -153,8 +148,7 @@ namespace DRALAVAN.Lib.Captcha.Util
             for (var i = 0; i < maxMaskCount; i++)//依次向图片上写入字符
             {
 
-                var fontColor = GetRandomColor(alpha, ref state);
-                brush.Color = fontColor;
+                brush.Color = GetRandomColor(alpha, ref state);
                 var jitter = fontSize / settings.captchaCode.Length;
 
                 float x = i * fontSize + state.rand.Next(-jitter, jitter) / 2;
@@ -216,15 +210,15 @@ namespace DRALAVAN.Lib.Captcha.Util
 
 
             using var brush = new SolidBrush(Color.DarkGray);
-            var fontSize = (20);
+            var fontSize = 20;
 
 
 
             var stepH = fontSize + 5;
 
-            var countH = Convert.ToInt32(settings.width / stepH);
+            var countH = settings.width / stepH;
 
-            var countV = Convert.ToInt32(settings.height / stepH);
+            var countV = settings.height / stepH;
 
             using var font = new Font(FontFamily.GenericMonospace, fontSize, FontStyle.Bold, GraphicsUnit.Pixel);
 
@@ -233,14 +227,13 @@ namespace DRALAVAN.Lib.Captcha.Util
 
             for (var v = 0; v < countV; v++)
             {
-                var vindex = 0;
                 var startV = stepH * v;
                 for (var h = 0; h < countH; h++)
                 {
                     var character = randomMessyCharacters[rand.Next(randomMessyCharacters.Length)].ToString();
 
 
-                    var startH = vindex + stepH * h;
+                    var startH = stepH * h;
 
                     canvas.graph.DrawString(character, font, brush, startH, startV);
                 }
@@ -358,8 +351,8 @@ namespace DRALAVAN.Lib.Captcha.Util
             IntPtr ptr = locked.Scan0;
             IntPtr ptrClone = clonedLocked.Scan0;
 
-            var p24Bpp = (byte*)(void*)ptr;
-            var p24BppSource = (byte*)(void*)ptrClone;
+            var p24Bpp = (byte*)ptr;
+            var p24BppSource = (byte*)ptrClone;
             // Skips the padding at the end of each row, because stride is rounded up beyond width
             // × 3 bytes.
             int nOffset = locked.Stride - canvas.baseMap.Width * 3;
